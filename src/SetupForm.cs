@@ -25,7 +25,8 @@ namespace ManydocksSetup {
         internal SetupForm(string dir, bool uninstall) {
             this.dir = dir;
             this.uninstall = uninstall;
-            Text = Program.Name + " " + Program.Version + (uninstall ? " Uninstall" : " Setup");
+            string nameVersion = Program.Name + " " + Program.Version;
+            Text = nameVersion + (uninstall ? " Uninstall" : " Setup");
             ClientSize = new Size(460, 200);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -38,13 +39,13 @@ namespace ManydocksSetup {
             var close = new Button { Text = "Close" };
             close.Click += (s, e) => Close();
             if (uninstall) {
-                Add(0, new Label { Text = "This removes " + Program.Name + " " + Program.Version + " from:" }, 20, 20);
+                Add(0, new Label { Text = "This removes " + nameVersion + " from:" }, 20, 20);
                 Add(0, new Label { Text = dir }, 20, 50);
                 Add(0, removeData, 20, 85);
                 status.Text = "Removing " + Program.Name + "…";
                 result.Text = Program.Name + " was removed.";
             } else {
-                Add(0, new Label { Text = Program.Name + " " + Program.Version + " will be installed in:" }, 20, 20);
+                Add(0, new Label { Text = nameVersion + " will be installed in:" }, 20, 20);
                 folder.Text = dir;
                 // Install is enabled only while the folder is not blank.
                 folder.TextChanged += (s, e) => go.Enabled = folder.Text.Trim().Length > 0;
@@ -52,7 +53,7 @@ namespace ManydocksSetup {
                 Add(0, autostart, 20, 80);
                 Add(0, desktop, 20, 105);
                 status.Text = "Installing " + Program.Name + "…";
-                result.Text = Program.Name + " " + Program.Version + " is installed.";
+                result.Text = nameVersion + " is installed.";
             }
             Add(0, go, 270, 155);
             Add(0, cancel, 360, 155);
