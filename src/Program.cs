@@ -57,6 +57,15 @@ namespace ManydocksSetup {
                 return err == null ? 0 : 1;
             }
             if (has("--silent-uninstall")) {
+                string me = Assembly.GetExecutingAssembly().Location;
+                // Run from inside dir (the registered quiet command), this file would stay locked and
+                // the folder could not be removed, so a copy in Temp does the work and prints the result.
+                if (!has("--from-temp") && me.StartsWith(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
+                    string tmp = Path.Combine(Path.GetTempPath(), "ManydocksUninstall-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
+                    File.Copy(me, tmp, true);
+                    Process.Start(new ProcessStartInfo(tmp, "--silent-uninstall --from-temp --dir \"" + dir + "\"" + (has("--no-register") ? " --no-register" : "")) { UseShellExecute = false });
+                    return 0;
+                }
                 string err = Installer.Uninstall(dir, false, !has("--no-register"));
                 Console.WriteLine(err ?? ("uninstalled " + dir));
                 return err == null ? 0 : 1;

@@ -17,8 +17,8 @@ using Xunit;
 
 namespace ManydocksSetup.Tests {
     public class SetupTests {
-        private static string Run(string args, int exitCode) {
-            var psi = new ProcessStartInfo(typeof(Program).Assembly.Location, args) { UseShellExecute = false, RedirectStandardOutput = true };
+        private static string Run(string args, int exitCode, string exe = null) {
+            var psi = new ProcessStartInfo(exe ?? typeof(Program).Assembly.Location, args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi)) {
                 string output = p.StandardOutput.ReadToEnd().Trim();
                 p.WaitForExit();
@@ -48,6 +48,20 @@ namespace ManydocksSetup.Tests {
             Run("--silent --no-register --dir " + dir, 0);
             Assert.Equal("uninstalled " + dir, Run("--silent-uninstall --dir " + dir, 0));
             Assert.False(Directory.Exists(dir));
+            // The registered quiet command runs the installed Uninstall.exe, which hands the work to
+            // a copy in Temp so that its own file does not keep the folder.
+            string tmp = TempDir(), old = Environment.GetEnvironmentVariable("TMPDIR");
+            Run("--silent --no-register --dir " + dir, 0);
+            Directory.CreateDirectory(tmp);
+            Environment.SetEnvironmentVariable("TMPDIR", tmp);
+            try {
+                Assert.Equal("uninstalled " + dir, Run("--silent-uninstall --dir " + dir, 0, Path.Combine(dir, "Uninstall.exe")));
+                Assert.False(Directory.Exists(dir));
+                Assert.Single(Directory.GetFiles(tmp, "ManydocksUninstall-*.exe"));
+            } finally {
+                Environment.SetEnvironmentVariable("TMPDIR", old);
+                Directory.Delete(tmp, true);
+            }
         }
 
         [Fact]
